@@ -184,7 +184,7 @@ namespace Hex_2048
 
                     // Reschedule sets Ticks, which adds the ticket back to the list and marks it
                     // for reordering.
-                    if (cTicketBeingHandled.AutoRepeat) cTicketBeingHandled.Reschedule();
+                    if (cTicketBeingHandled.AutoRepeat && !cTicketBeingHandled.Quit) cTicketBeingHandled.Reschedule();
                     else if (cTicketBeingHandled.EventTicket_FSM_Next != null)
                     {
                         cTicketBeingHandled.EventTicket_FSM_Next.Reschedule();

@@ -1,0 +1,82 @@
+using System;
+using System.IO;
+using System.Linq;
+using Hex_2048;
+using NAudio.Wave;
+using Xunit;
+
+public class MusicTests : IDisposable
+{
+    readonly string strDirectory = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+
+    public MusicTests()
+    {
+        Directory.CreateDirectory(strDirectory);
+    }
+
+    public void Dispose()
+    {
+        Directory.Delete(strDirectory, true);
+    }
+
+    /// <summary>Writes a mono 16-bit wav of intSamples samples, each sample a step of intStep.</summary>
+    string Wav(string strName, int intSamples, short intStep)
+    {
+        string strFile = Path.Combine(strDirectory, strName);
+        using (var writer = new WaveFileWriter(strFile, new WaveFormat(8000, 16, 1)))
+        {
+            for (int ii = 0; ii < intSamples; ii++) writer.WriteSample((short)(ii * intStep) / 32768f);
+        }
+        return strFile;
+    }
+
+    static byte[] Decoded(string strFile)
+    {
+        using (var reader = new AudioFileReader(strFile))
+        {
+            var ms = new MemoryStream();
+            reader.CopyTo(ms);
+            return ms.ToArray();
+        }
+    }
+
+    static byte[] Read(WaveStream stream, int intCount)
+    {
+        var buffer = new byte[intCount];
+        int intRead = stream.Read(buffer, 0, intCount);
+        return buffer.Take(intRead).ToArray();
+    }
+
+    [Fact]
+    public void J9_Read_AcrossTheEnd_GoesOnFromTheStart_AndRaisesLoopReachedEnd()
+    {
+        byte[] track = Enumerable.Range(1, 10).Select(ii => (byte)ii).ToArray();
+        var loop = new LoopStream(new RawSourceWaveStream(new MemoryStream(track), new WaveFormat(8000, 8, 1)));
+        int intEnds = 0;
+        loop.LoopReachedEnd += (s, e) => intEnds++;
+
+        Assert.Equal(track.Concat(track).Concat(track.Take(5)), Read(loop, 25));
+        Assert.Equal(2, intEnds);
+
+        loop.EnableLooping = false;
+        Assert.Equal(track.Skip(5), Read(loop, 25));
+    }
+
+    [Fact]
+    public void J9_EmptySource_EndsTheRead()
+    {
+        var loop = new LoopStream(new RawSourceWaveStream(new MemoryStream(new byte[0]), new WaveFormat(8000, 8, 1)));
+        Assert.Empty(Read(loop, 16));
+    }
+
+    [Fact]
+    public void J10_PendingNextFile_IsPlayedFromTheEndOn_OnceInPlaceOfLooping()
+    {
+        byte[] a = Decoded(Wav("a.wav", 100, 7)), b = Decoded(Wav("b.wav", 60, -11));
+        var loop = new LoopStream(new AudioFileReader(Path.Combine(strDirectory, "a.wav")));
+        loop.PendingNextFilePath = Path.Combine(strDirectory, "b.wav");
+
+        Assert.Equal(a.Concat(b).Concat(b.Take(8)), Read(loop, a.Length + b.Length + 8));
+        Assert.Null(loop.PendingNextFilePath);
+    }
+}
