@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Hex_2048;
 using NAudio.Wave;
 using Xunit;
@@ -78,5 +79,42 @@ public class MusicTests : IDisposable
 
         Assert.Equal(a.Concat(b).Concat(b.Take(8)), Read(loop, a.Length + b.Length + 8));
         Assert.Null(loop.PendingNextFilePath);
+    }
+
+    [Fact]
+    public void J11_WaveOutMine_PlaysTheLoop_ThenTheNextFile_AndStopsAtTheEnd()
+    {
+        string strOut = Path.Combine(strDirectory, "device.raw");
+        Environment.SetEnvironmentVariable("WINMM_STUB_OUT", strOut);
+        byte[] a = Decoded(Wav("a.wav", 400, 7)), b = Decoded(Wav("b.wav", 2400, -3));
+        var wo = new WaveOut_Mine("music");
+        wo.loopStream = new LoopStream(new AudioFileReader(Path.Combine(strDirectory, "a.wav")));
+        int intLooped = 0;
+        var evtStopped = new ManualResetEventSlim();
+        wo.TrackLooped += (s, e) => Interlocked.Increment(ref intLooped);
+        wo.PlaybackStopped += (s, e) => evtStopped.Set();
+        try
+        {
+            wo.Init(wo.loopStream);
+            wo.Play();
+            Assert.True(SpinWait.SpinUntil(() => intLooped >= 3, 5000));
+
+            wo.wo_Next = Path.Combine(strDirectory, "b.wav");
+            Assert.True(SpinWait.SpinUntil(() => wo.wo_Next == null, 5000));
+            wo.EnableLooping = false;
+            Assert.True(evtStopped.Wait(5000));
+        }
+        finally
+        {
+            wo.Dispose();
+            Environment.SetEnvironmentVariable("WINMM_STUB_OUT", null);
+        }
+        Assert.Null(wo.loopStream);
+
+        byte[] played = File.ReadAllBytes(strOut);
+        int intAt = 0;
+        while (played.Skip(intAt).Take(a.Length).SequenceEqual(a)) intAt += a.Length;
+        Assert.True(intAt >= 3 * a.Length);
+        Assert.Equal(b, played.Skip(intAt).Take(b.Length));
     }
 }
