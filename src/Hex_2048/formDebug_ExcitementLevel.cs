@@ -15,6 +15,8 @@ namespace Hex_2048
         public formDebug_ExcitementLevel()
         {
             _instance = this;
+            this.Controls.Add(lbxSongs);
+            lbxSongs.Dock = DockStyle.Fill;
             this.Hide();
         }
     }
