@@ -16,6 +16,7 @@ public class JournalTests : IDisposable
     const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
     readonly string strDirectory = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
     string FileCurrent => Path.Combine(strDirectory, "CodeUpdatesJournal_CurrentUpdates.rtf");
+    string FileArchive(DateTime dt) => Path.Combine(strDirectory, "CodeUpdatesJournal_" + dt.ToString("yyyyMMdd_HHmm") + ".rtf");
 
     public JournalTests()
     {
@@ -28,8 +29,9 @@ public class JournalTests : IDisposable
 
     public void Dispose()
     {
-        formCodeUpdateJournal.instance.Close();
-        typeof(formCodeUpdateJournal).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        FieldInfo fldInstance = typeof(formCodeUpdateJournal).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static);
+        ((Form)fldInstance.GetValue(null))?.Close();
+        fldInstance.SetValue(null, null);
         Directory.Delete(strDirectory, true);
     }
 
@@ -165,7 +167,7 @@ public class JournalTests : IDisposable
         Answer(DialogResult.Yes);
         Popup(rtx)[1].PerformClick();
         string strArchive = Assert.Single(Directory.GetFiles(strDirectory));
-        Assert.Contains(Path.GetFileName(strArchive), new[] { dtBefore, DateTime.Now }.Select(dt => "CodeUpdatesJournal_" + dt.ToString("yyyyMMdd_HHmm") + ".rtf"));
+        Assert.Contains(strArchive, new[] { dtBefore, DateTime.Now }.Select(FileArchive));
         Assert.Equal("done work", Text(strArchive));
         Assert.Contains("fixed bug - ", rtx.Text);
     }
@@ -174,7 +176,7 @@ public class JournalTests : IDisposable
     public void J5_StoreCurrentFile_ArchiveNameTaken_SaysSoAndKeepsBoth()
     {
         RichTextBox rtx = ShownWith("done work");
-        var lstTaken = new[] { DateTime.Now, DateTime.Now.AddMinutes(1) }.Select(dt => Path.Combine(strDirectory, "CodeUpdatesJournal_" + dt.ToString("yyyyMMdd_HHmm") + ".rtf")).ToList();
+        var lstTaken = new[] { DateTime.Now, DateTime.Now.AddMinutes(1) }.Select(FileArchive).ToList();
         lstTaken.ForEach(strFile => File.WriteAllText(strFile, "older"));
 
         List<string> lstTexts = Answer(DialogResult.Yes, DialogResult.OK);

@@ -73,9 +73,10 @@ public class MusicTests : IDisposable
     [Fact]
     public void J10_PendingNextFile_IsPlayedFromTheEndOn_OnceInPlaceOfLooping()
     {
-        byte[] a = Decoded(Wav("a.wav", 100, 7)), b = Decoded(Wav("b.wav", 60, -11));
-        var loop = new LoopStream(new AudioFileReader(Path.Combine(strDirectory, "a.wav")));
-        loop.PendingNextFilePath = Path.Combine(strDirectory, "b.wav");
+        string strA = Wav("a.wav", 100, 7), strB = Wav("b.wav", 60, -11);
+        byte[] a = Decoded(strA), b = Decoded(strB);
+        var loop = new LoopStream(new AudioFileReader(strA));
+        loop.PendingNextFilePath = strB;
 
         Assert.Equal(a.Concat(b).Concat(b.Take(8)), Read(loop, a.Length + b.Length + 8));
         Assert.Null(loop.PendingNextFilePath);
@@ -86,9 +87,10 @@ public class MusicTests : IDisposable
     {
         string strOut = Path.Combine(strDirectory, "device.raw");
         Environment.SetEnvironmentVariable("WINMM_STUB_OUT", strOut);
-        byte[] a = Decoded(Wav("a.wav", 400, 7)), b = Decoded(Wav("b.wav", 2400, -3));
+        string strA = Wav("a.wav", 400, 7), strB = Wav("b.wav", 2400, -3);
+        byte[] a = Decoded(strA), b = Decoded(strB);
         var wo = new WaveOut_Mine("music");
-        wo.loopStream = new LoopStream(new AudioFileReader(Path.Combine(strDirectory, "a.wav")));
+        wo.loopStream = new LoopStream(new AudioFileReader(strA));
         int intLooped = 0;
         var evtStopped = new ManualResetEventSlim();
         wo.TrackLooped += (s, e) => Interlocked.Increment(ref intLooped);
@@ -99,7 +101,7 @@ public class MusicTests : IDisposable
             wo.Play();
             Assert.True(SpinWait.SpinUntil(() => intLooped >= 3, 5000));
 
-            wo.wo_Next = Path.Combine(strDirectory, "b.wav");
+            wo.wo_Next = strB;
             Assert.True(SpinWait.SpinUntil(() => wo.wo_Next == null, 5000));
             wo.EnableLooping = false;
             Assert.True(evtStopped.Wait(5000));

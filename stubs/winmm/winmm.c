@@ -64,6 +64,12 @@ static void Done(WAVEHDR *hdr)
     hdr->dwFlags = (hdr->dwFlags & ~WHDR_INQUEUE) | WHDR_DONE;
 }
 
+static void Release(Device *dev)
+{
+    if (dev->out) fclose(dev->out);
+    free(dev);
+}
+
 static void *Play(void *arg)
 {
     Device *dev = arg;
@@ -101,11 +107,7 @@ static void *Play(void *arg)
     }
     int detached = dev->detached;
     pthread_mutex_unlock(&dev->mtx);
-    if (detached)
-    {
-        if (dev->out) fclose(dev->out);
-        free(dev);
-    }
+    if (detached) Release(dev);
     return NULL;
 }
 
@@ -184,7 +186,6 @@ uint32_t waveOutClose(void *hwo)
         return 0;
     }
     pthread_join(dev->thread, NULL);
-    if (dev->out) fclose(dev->out);
-    free(dev);
+    Release(dev);
     return 0;
 }
