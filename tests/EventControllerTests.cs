@@ -82,11 +82,16 @@ public class EventControllerTests
         var lstRuns = new System.Collections.Generic.List<string>();
         classEventController cRef = ec;
         var next = new Ticket(ref cRef, "next") { eventHandler = (s, e) => lstRuns.Add("next"), Milliseconds_ConditionTestDelay = 30 };
-        Ticket first = ec.Ticket("first", 30, (s, e) => lstRuns.Add("first"));
+        bool bolReady = false;
+        Ticket first = ec.Ticket("first", 30, (s, e) => lstRuns.Add("first"), () => bolReady, 30);
         first.EventTicket_FSM_Next = next;
         ec.Ticket("skipped", 10, (s, e) => lstRuns.Add("skipped")).Quit = true;
         Assert.False(next.Valid);
 
+        Pump(200);
+        Assert.Empty(lstRuns);
+        Assert.False(next.Valid);
+        bolReady = true;
         Pump(3000, () => lstRuns.Count == 2);
         Pump(100);
         Assert.Equal(new[] { "first", "next" }, lstRuns);
@@ -98,12 +103,17 @@ public class EventControllerTests
         int intRuns = 0;
         Ticket ticket = ec.Ticket("held", 100, (s, e) => intRuns++);
         long lngDue = ticket.Ticks;
+        Thread.Sleep(50);
+        ec.Paused = false;
+        Assert.Equal(lngDue, ticket.Ticks);
+        ec.Paused = true;
+        Thread.Sleep(50);
         ec.Paused = true;
         Pump(300);
         Assert.Equal(0, intRuns);
 
         ec.Paused = false;
-        Assert.InRange(ticket.Ticks - lngDue, 300 * classEventController.lngTicksPerMilliSecond, 2000 * classEventController.lngTicksPerMilliSecond);
+        Assert.InRange(ticket.Ticks - lngDue, 350 * classEventController.lngTicksPerMilliSecond, 2000 * classEventController.lngTicksPerMilliSecond);
         Pump(3000, () => intRuns > 0);
         Assert.Equal(1, intRuns);
     }

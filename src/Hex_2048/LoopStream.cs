@@ -53,9 +53,11 @@ namespace Hex_2048
                         // cleared.
                         if (!string.IsNullOrEmpty(PendingNextFilePath))
                         {
-                            // Switch to preloaded next track
+                            // Switch to preloaded next track; it is opened first, so a file that
+                            // cannot be opened leaves the current source in use.
+                            WaveStream nextSource = new AudioFileReader(PendingNextFilePath);
                             _currentSource.Dispose();
-                            _currentSource = new AudioFileReader(PendingNextFilePath);
+                            _currentSource = nextSource;
                             PendingNextFilePath = null;
                         }
                         else if (EnableLooping)

@@ -78,10 +78,12 @@ namespace Hex_2048
         }
 
         /// <summary>
-        /// Unhooks and disposes the loop stream before the device and clears outside handlers.
+        /// Stops and disposes the device first, so the playback thread no longer reads, then unhooks
+        /// and disposes the loop stream and clears outside handlers.
         /// </summary>
         public new void Dispose()
         {
+            base.Dispose();
             if (_loopStream != null)
             {
                 _loopStream.LoopReachedEnd -= OnLoopStreamReachedEnd;
@@ -89,7 +91,6 @@ namespace Hex_2048
                 _loopStream = null;
             }
             TrackLooped = null;
-            base.Dispose();
         }
     }
 }

@@ -120,13 +120,14 @@ namespace Hex_2048
         DateTime dtTimePaused = DateTime.Now;
         /// <summary>
         /// When the pause ends, every ticket is moved later by the paused time so none fire at once
-        /// for time lost.
+        /// for time lost. Setting the value it already has changes nothing.
         /// </summary>
         public bool Paused
         {
             get { return _bolPaused; }
             set
             {
+                if (_bolPaused == value) return;
                 _bolPaused = value;
                 if (Paused) dtTimePaused = DateTime.Now;
                 else Pause_Ended();
@@ -183,9 +184,10 @@ namespace Hex_2048
                     }
 
                     // Reschedule sets Ticks, which adds the ticket back to the list and marks it
-                    // for reordering.
+                    // for reordering. A ticket back in the list (Valid) was put back by a false
+                    // condition and did not run, so its next ticket waits.
                     if (cTicketBeingHandled.AutoRepeat && !cTicketBeingHandled.Quit) cTicketBeingHandled.Reschedule();
-                    else if (cTicketBeingHandled.EventTicket_FSM_Next != null)
+                    else if (cTicketBeingHandled.EventTicket_FSM_Next != null && !cTicketBeingHandled.Valid)
                     {
                         cTicketBeingHandled.EventTicket_FSM_Next.Reschedule();
                     }
