@@ -89,8 +89,7 @@ namespace Hex_2048
         {
             // milliseconds times ratio ticks/milliseconds
             classEventTicket eventTicket = new classEventTicket(ref cMyRef, Name);
-            DateTime dt = DateTime.Now;
-            eventTicket.Ticks = dt.Ticks + (lngMilliseconds_Delay * lngTicksPerMilliSecond);
+            eventTicket.Ticks = DateTime.Now.Ticks + (lngMilliseconds_Delay * lngTicksPerMilliSecond);
             eventTicket.eventHandler = eventHandler;
             eventTicket.Condition = condition;
             // Used as the repeat interval and the retry after a false condition; the short Ticket
@@ -160,7 +159,6 @@ namespace Hex_2048
             {
 
                 DateTime now = DateTime.Now;
-                DateTime date = DateTime.Now;
 
                 // handle the event
                 // first get rid of duplicate events
@@ -173,7 +171,6 @@ namespace Hex_2048
                 // sorted; tickets added while handling are sorted in only after the loop.
                 while ((lstTickets.Count > 0) && (lstTickets[0].Ticks < now.Ticks))
                 {
-                    date = DateTime.Now;
                     // the ticket is being handled
                     cTicketBeingHandled = lstTickets[0];
                     lstTickets.RemoveAt(0);
@@ -191,7 +188,6 @@ namespace Hex_2048
                     {
                         cTicketBeingHandled.EventTicket_FSM_Next.Reschedule();
                     }
-                    TimeSpan ts = now - date;
                 }
                 ReorderTickets();
             }
@@ -212,8 +208,7 @@ namespace Hex_2048
             // Remove null entries before OrderBy to avoid nulls during sorting
             lstTickets.RemoveAll(item => item == null);
 
-            var value = lstTickets.OrderBy(ticket => ticket.Ticks);
-            lstTickets = value.ToList();
+            lstTickets = lstTickets.OrderBy(ticket => ticket.Ticks).ToList();
             TicketsNeedReordering = false;
         }
 
@@ -323,7 +318,6 @@ namespace Hex_2048
             /// </summary>
             public void Reschedule()
             {
-                if (Ticks_ConditionTestDelay == 0) Ticks_ConditionTestDelay = Ticks_ConditionTestDelay;
                 Ticks = DateTime.Now.Ticks + Ticks_ConditionTestDelay;
                 Quit = false;
             }
