@@ -310,9 +310,7 @@ namespace CodeUpdates
         private static string dateStamp()
         {
             DateTime dt = DateTime.Now;
-            string strStampedDate = dt.ToLongDateString() + "-" + dt.ToLongTimeString();
-
-            return strStampedDate;
+            return dt.ToLongDateString() + "-" + dt.ToLongTimeString();
         }
 
         /// <summary>
@@ -321,17 +319,15 @@ namespace CodeUpdates
         private static string FilenameStamped()
         {
             DateTime dt = DateTime.Now;
-            string strFilenameStamped = FilenameBase + dt.Year.ToString("0000") + dt.Month.ToString("00") + dt.Day.ToString("00") + "_" +
+            return FilenameBase + dt.Year.ToString("0000") + dt.Month.ToString("00") + dt.Day.ToString("00") + "_" +
                 dt.Hour.ToString("00") + dt.Minute.ToString("00") + ".rtf";
-            return strFilenameStamped;
         }
 
         private static string FilenameCurrentUpdates
         {
             get
             {
-                string strFilename = FilenameBase + "CurrentUpdates.rtf";
-                return strFilename;
+                return FilenameBase + "CurrentUpdates.rtf";
             }
         }
 
@@ -339,8 +335,7 @@ namespace CodeUpdates
         {
             get
             {
-                string strFilename = Directory + @"\CodeUpdatesJournal_";
-                return strFilename;
+                return Directory + @"\CodeUpdatesJournal_";
             }
         }
 
